@@ -5,6 +5,7 @@ using System.IO.IsolatedStorage;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Web;
 using Hammock;
 using Hammock.Authentication.OAuth;
 using Hammock.Caching;

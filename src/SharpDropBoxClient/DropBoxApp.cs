@@ -5,6 +5,7 @@ using System.Net;
 using System.Text;
 using System.IO;
 using System.IO.IsolatedStorage;
+using System.Web;
 using System.Windows;
 using SharpDropBoxClient.db;
 using Newtonsoft.Json;
@@ -1081,46 +1082,5 @@ namespace SharpDropBoxClient
 
     }
 
-    public class DropBoxApiException : Exception
-    {
-        protected static string buildErrorString(string message, string errorCode)
-        {
-            // For example ("Need Mobile Permission", "APP PERMISSION") gives "ErrorMessage:Need
-            // Mobile Permission:ErrorCode:APP PERMISSION". Null parts become empty.
-            return "ErrorMessage:" + (message ?? "") + ":ErrorCode:" + (errorCode ?? "");
-        }
-
-        public string ErrorCode
-        {
-            get;
-            set;
-        }
-
-        public string ErrorMessage
-        {
-            get;
-            set;
-        }
-
-        public DropBoxApiException(string message, string errorCode)
-            : base(buildErrorString(message, errorCode))
-        {
-            ErrorCode = errorCode;
-            ErrorMessage = message;
-        }
-
-        /// <summary>
-        /// Hides Exception.Message. It is used only through a DropBoxApiException reference, while
-        /// the base Message holds the same string built in the constructor.
-        /// </summary>
-        public new string Message
-        {
-            get
-            {
-                return buildErrorString(ErrorMessage, ErrorCode);
-            }
-        }
-
-    }
     #endregion
 }

@@ -6,7 +6,6 @@ using System.Net;
 using System.Windows;
 using Hammock;
 using Hammock.Authentication.OAuth;
-using Hammock.Authentication.OAuth.WireProtocol;
 using Wintellect.Sterling;
 
 namespace SharpDropBoxClient
@@ -37,14 +36,4 @@ namespace SharpDropBoxClient
             this.Error = error;
         }
     }
-
-    /// <summary>
-    /// A WebException raised when the network cannot be reached.
-    /// </summary>
-    public class DropboxNetworkNotAvailable : WebException { }
-
-    /// <summary>
-    /// Raised when there is no network and the cache holds no entry for the path.
-    /// </summary>
-    public class DropboxNetworkNotAvailableAndNoCacheValueAvailable : Exception { }
 }

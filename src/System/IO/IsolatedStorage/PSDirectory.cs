@@ -145,7 +145,7 @@ namespace System.IO.IsolatedStorage
 
         public static string[] GetDirectories(string path)
         {
-            var fixedRelativePath = FixRelativePath(path);
+            var fixedRelativePath = EnsureDirEndsWithSlash(FixRelativePath(path));
 
             var isopath = FixPath(path);
             // The store listing calls expect a directory path ending in a backslash. Without it
@@ -173,7 +173,7 @@ namespace System.IO.IsolatedStorage
                 throw new IOException(@"Search pattern cannot contain a \");
             }
 
-            var fixedPath = FixRelativePath(path);
+            var fixedPath = EnsureDirEndsWithSlash(FixRelativePath(path));
 
             var isopath = FixPath(path);
             isopath = (isopath.EndsWith(@"\") ? isopath : isopath + @"\");//GetFileNames fails if it does not end with \
@@ -261,7 +261,7 @@ namespace System.IO.IsolatedStorage
 
         public static string[] GetFiles(string path)
         {
-            var fixedPath = FixRelativePath(path);
+            var fixedPath = EnsureDirEndsWithSlash(FixRelativePath(path));
 
             var isopath = FixPath(path);
             isopath = (isopath.EndsWith(@"\") ? isopath : isopath + @"\");//GetFileNames fails if it does not end with \
@@ -285,7 +285,7 @@ namespace System.IO.IsolatedStorage
                 throw new IOException(@"Search pattern cannot contain a \");
             }
 
-            var fixedPath = FixRelativePath(path);
+            var fixedPath = EnsureDirEndsWithSlash(FixRelativePath(path));
             var isopath = FixPath(path);
             isopath = (isopath.EndsWith(@"\") ? isopath : isopath + @"\");//GetFileNames fails if it does not end with \
 
