@@ -54,8 +54,8 @@ namespace SharpDropBoxClient
         /// Metadata, account and fileops calls use this host. File content and thumbnails go to the
         /// content host below.
         /// </summary>
-        const string APIBASEURL = "https://api.dropbox.com/0";
-        const string APISUBDOMAINBASEURL = "https://api-content.dropbox.com/0";
+        public static string APIBASEURL = "https://api.dropbox.com/0";
+        public static string APISUBDOMAINBASEURL = "https://api-content.dropbox.com/0";
 
         protected const string TOKENCOMMAND = "/token";
         protected const string ACCOUNTINFOCOMMAND = "/account/info";
