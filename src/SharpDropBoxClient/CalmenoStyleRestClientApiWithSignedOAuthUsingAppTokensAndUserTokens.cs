@@ -321,7 +321,7 @@ namespace SharpDropBoxClient
                         }
                         // The result is the store path with a leading "dbox\" and backslash
                         // separators, the same form createIsoPathAndFile builds.
-                        content = ("dbox\\" + isoFilePath).Replace("/", "\\").Replace("\\\\", "\\");
+                        content = getIsoFilePath(isoFilePath);
                         result = content;
                     }
                     else
@@ -409,7 +409,7 @@ namespace SharpDropBoxClient
         /// </summary>
         private Stream createIsoPathAndFile(string filePath)
         {
-            var fullPath = ("dbox\\" + filePath).Replace("/", "\\").Replace("\\\\", "\\");
+            var fullPath = getIsoFilePath(filePath);
             var parts = fullPath.Split(new[] { '\\' });
             var currentPath = "";
             for (int i = 0; i < parts.Length - 1; i++)
@@ -428,6 +428,15 @@ namespace SharpDropBoxClient
                 fileInfo.Delete();
             }
             return fileInfo.Create();
+        }
+
+        /// <summary>
+        /// The store path of the local copy kept for a cache key: "/dropbox/x/y.txt" gives
+        /// "dbox\dropbox\x\y.txt".
+        /// </summary>
+        protected static string getIsoFilePath(string filePath)
+        {
+            return ("dbox\\" + filePath).Replace("/", "\\").Replace("\\\\", "\\");
         }
 
         public static string nonce()

@@ -369,7 +369,7 @@ namespace SharpDropBoxClient
                 });
 
             }
-            else if (cachedValue != null)
+            else if (!string.IsNullOrEmpty(cachedValue.JSON))
             {
                 //return cached value
                 useCachedVersion(path, callback, cachedValue);
@@ -407,7 +407,7 @@ namespace SharpDropBoxClient
                         {
                             // A file that was never downloaded has no local copy, so a failed
                             // delete is ignored.
-                            PSFile.Delete(dbpath);
+                            PSFile.Delete(getIsoFilePath(dbpath));
                         }
                         catch (Exception)
                         { }     // doesn't exist
@@ -421,7 +421,7 @@ namespace SharpDropBoxClient
                     {
                         var psPath = cleanPath(item.FullPath);
                         var dbpath = db.getDbPathFromAreaAndPath(area, psPath);
-                        DeleteLocalFolder(new PSDirectoryInfo(dbpath));
+                        DeleteLocalFolder(new PSDirectoryInfo(getIsoFilePath(dbpath)));
 
                     }
                 }
@@ -444,19 +444,16 @@ namespace SharpDropBoxClient
 
                 foreach (var d in dir.GetDirectories())
                 {
-                    DeleteLocalFolder(dir);
+                    DeleteLocalFolder((PSDirectoryInfo)d);
                 }
 
                 //now that we have folder empty, delete it
-                foreach (var f in dir.GetFiles())
+                try
                 {
-                    try
-                    {
-                        dir.Delete();
-                    }
-                    catch (Exception)
-                    { }     // doesn't exist
+                    dir.Delete();
                 }
+                catch (Exception)
+                { }     // doesn't exist
             }
         }
 
@@ -522,7 +519,7 @@ namespace SharpDropBoxClient
                 {
                     // The callback receives a local storage path, not remote content, in both
                     // branches.
-                    callback(dbPath, null);
+                    callback(getIsoFilePath(dbPath), null);
                 }
                 else
                 {
@@ -672,7 +669,7 @@ namespace SharpDropBoxClient
             var area = getDropboxSubDir().Replace("/", "");
             path = cleanPath(path);
 
-            var dbPath = db.getDbPathFromAreaAndPath(area, path);
+            var dbPath = db.getDbPathFromAreaAndPath(getDropboxSubDir(), path);
 
             if (networkIsConnected)
             {
@@ -693,8 +690,7 @@ namespace SharpDropBoxClient
                         {
                             callback(new FileNotFoundException());
                         }
-
-                        if (result.Error != null)
+                        else if (result.Error != null)
                         {
                             callback(result.Error);
                         }
@@ -728,8 +724,8 @@ namespace SharpDropBoxClient
             srcPath = cleanPath(srcPath);
             destPath = cleanPath(destPath);
 
-            var dbsrcPath = db.getDbPathFromAreaAndPath(area, srcPath);
-            var dbPath = db.getDbPathFromAreaAndPath(area, destPath);
+            var dbsrcPath = db.getDbPathFromAreaAndPath(getDropboxSubDir(), srcPath);
+            var dbPath = db.getDbPathFromAreaAndPath(getDropboxSubDir(), destPath);
 
             if (networkIsConnected)
             {
@@ -751,7 +747,7 @@ namespace SharpDropBoxClient
                             callback(new MetadataCallResult(destPath, false, null, null,
                                 new FileNotFoundException()));
                         }
-                        if (result.Error != null)
+                        else if (result.Error != null)
                         {
                             callback(new MetadataCallResult(destPath, false, null, null,
                                 result.Error));
@@ -768,13 +764,8 @@ namespace SharpDropBoxClient
                             {
                                 try
                                 {
-                                    var path = area + cleanPath(mde.Path);
-                                    var dest = area + cleanPath(listing.FullPath);
-
-                                    // The area is joined without a separator, so doubled slashes
-                                    // are collapsed to form the storage path.
-                                    path = path.Replace("//", "/");
-                                    dest = dest.Replace("//", "/");
+                                    var path = getIsoFilePath(mde.Path);
+                                    var dest = getLocalPath(listing.FullPath);
 
                                     // Only files are copied locally. A copied folder gets a
                                     // metadata entry but no local contents until it is listed.
@@ -815,8 +806,8 @@ namespace SharpDropBoxClient
             srcPath = cleanPath(srcPath);
             destPath = cleanPath(destPath);
 
-            var dbsrcPath = db.getDbPathFromAreaAndPath(area, srcPath);
-            var dbPath = db.getDbPathFromAreaAndPath(area, destPath);
+            var dbsrcPath = db.getDbPathFromAreaAndPath(getDropboxSubDir(), srcPath);
+            var dbPath = db.getDbPathFromAreaAndPath(getDropboxSubDir(), destPath);
 
             if (networkIsConnected)
             {
@@ -837,7 +828,7 @@ namespace SharpDropBoxClient
                             callback(new MetadataCallResult(destPath, false, null, null, 
                                 new FileNotFoundException()));
                         }
-                        if (result.Error != null)
+                        else if (result.Error != null)
                         {
                             callback(new MetadataCallResult(destPath, false, null, null,result.Error));
                         }
@@ -853,11 +844,8 @@ namespace SharpDropBoxClient
                             {
                                 try
                                 {
-                                    var path = area + cleanPath(mde.Path);
-                                    var dest = area + cleanPath(listing.FullPath);
-
-                                    path = path.Replace("//", "/");
-                                    dest = dest.Replace("//", "/");
+                                    var path = getIsoFilePath(mde.Path);
+                                    var dest = getLocalPath(listing.FullPath);
 
                                     if (!listing.IsDirectory)
                                         //Move File
@@ -897,7 +885,7 @@ namespace SharpDropBoxClient
             var area = getDropboxSubDir().Replace("/", "");
             path = cleanPath(path);
 
-            var dbPath = db.getDbPathFromAreaAndPath(area,path);
+            var dbPath = db.getDbPathFromAreaAndPath(getDropboxSubDir(), path);
 
             if (networkIsConnected)
             {
@@ -919,7 +907,7 @@ namespace SharpDropBoxClient
                                 callback(new MetadataCallResult(path,false, null, null,
                                 new FileNotFoundException()));
                             }
-                            if (result.Error != null)
+                            else if (result.Error != null)
                             {
                                 callback(new MetadataCallResult(path, false, null, null,
                                     result.Error));
@@ -935,9 +923,7 @@ namespace SharpDropBoxClient
                                 // path. A failure here does not fail the call.
                                 try
                                 {
-                                    var psPath = area + cleanPath(listing.FullPath);
-                                    psPath = psPath.Replace("//", "/");
-                                    PSDirectory.CreateDirectory(psPath);
+                                    PSDirectory.CreateDirectory(getLocalPath(listing.FullPath));
                                 }
                                 catch (Exception)
                                 {
@@ -962,6 +948,14 @@ namespace SharpDropBoxClient
             }
             else
                 throw new DropboxNetworkNotAvailable();
+        }
+
+        /// <summary>
+        /// The store path where the local copy of a remote item is kept, as GetFile downloads it.
+        /// </summary>
+        private string getLocalPath(string remotePath)
+        {
+            return getIsoFilePath(db.getDbPathFromAreaAndPath(getDropboxSubDir(), cleanPath(remotePath)));
         }
 
         /// <summary>
