@@ -15,25 +15,6 @@ namespace SharpDropBoxClient.Tests
     /// </summary>
     public class CacheAndLocalCopyTests
     {
-        private static string GetFile(DropBoxApp app, string path)
-        {
-            string localPath = null;
-            Assert.Null(Call<Exception>(done => app.GetFile(path, (local, ex) =>
-            {
-                localPath = local;
-                done(ex);
-            })));
-            return localPath;
-        }
-
-        private static string ReadLocal(string path)
-        {
-            using (var reader = PSFile.OpenText(path))
-            {
-                return reader.ReadToEnd();
-            }
-        }
-
         [Fact]
         public void DeletingAMissingPathCallsBackOnceWithFileNotFound()
         {
@@ -67,8 +48,8 @@ namespace SharpDropBoxClient.Tests
             Assert.Null(Call<MetadataCallResult>(done => app.MovePathOrFile("local copies/a.txt", "local copies/c.txt", done)).Error);
             detector.Switch(false);
 
-            Assert.Equal("local bytes", ReadLocal(GetFile(app, "local copies/b.txt")));
-            Assert.Equal("local bytes", ReadLocal(GetFile(app, "local copies/c.txt")));
+            Assert.Equal("local bytes", PhoneStorageTests.ReadText(GetFile(app, "local copies/b.txt")));
+            Assert.Equal("local bytes", PhoneStorageTests.ReadText(GetFile(app, "local copies/c.txt")));
             Assert.False(PSFile.Exists(original));
         }
 

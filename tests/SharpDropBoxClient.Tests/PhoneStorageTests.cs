@@ -28,7 +28,7 @@ namespace SharpDropBoxClient.Tests
             }
         }
 
-        private static string ReadText(string path)
+        internal static string ReadText(string path)
         {
             using (var reader = PSFile.OpenText(path))
             {

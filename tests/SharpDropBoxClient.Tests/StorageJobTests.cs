@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.IO;
-using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
@@ -24,14 +22,6 @@ namespace SharpDropBoxClient.Tests
         {
             Assert.Null(result.Error);
             return result.DirInfo.Contents.Select(c => c.Name).OrderBy(n => n).ToArray();
-        }
-
-        private static string ReadLocal(string path)
-        {
-            using (var reader = PSFile.OpenText(path))
-            {
-                return reader.ReadToEnd();
-            }
         }
 
         [Fact]
@@ -102,13 +92,7 @@ namespace SharpDropBoxClient.Tests
             MakeFolder(app, "download");
             Upload(app, "download", "notes.txt", "first line\nsecond line");
 
-            string localPath = null;
-            Assert.Null(Call<Exception>(done => app.GetFile("download/notes.txt", (path, ex) =>
-            {
-                localPath = path;
-                done(ex);
-            })));
-            Assert.Equal("first line\nsecond line", ReadLocal(localPath));
+            Assert.Equal("first line\nsecond line", PhoneStorageTests.ReadText(GetFile(app, "download/notes.txt")));
         }
 
         [Fact]

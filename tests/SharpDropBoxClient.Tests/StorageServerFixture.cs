@@ -4,7 +4,6 @@ using System.IO.IsolatedStorage;
 using System.Text;
 using System.Threading.Tasks;
 using DropboxServer;
-using SharpDropBoxClient;
 using Xunit;
 
 namespace SharpDropBoxClient.Tests
@@ -78,6 +77,20 @@ namespace SharpDropBoxClient.Tests
             var result = Call<MetadataCallResult>(done => app.CreateDirectory(path, done));
             Assert.Null(result.Error);
             return result;
+        }
+
+        /// <summary>
+        /// GetFile's local path, after asserting that it called back without an error.
+        /// </summary>
+        internal static string GetFile(DropBoxApp app, string path)
+        {
+            string localPath = null;
+            Assert.Null(Call<Exception>(done => app.GetFile(path, (local, ex) =>
+            {
+                localPath = local;
+                done(ex);
+            })));
+            return localPath;
         }
 
         internal static MetadataCallResult List(DropBoxApp app, string path)
