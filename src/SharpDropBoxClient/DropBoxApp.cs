@@ -344,7 +344,7 @@ namespace SharpDropBoxClient
                         // Local files are pruned only when a previous listing exists to compare
                         // against. On the first fetch nothing is deleted.
                         if (!string.IsNullOrEmpty(cachedValue.JSON))
-                            CleanupCachedFiles(listing, area, cachedValue);
+                            CleanupCachedFiles(listing, cachedValue);
 
 
                         // The entry is saved under the cache key (dbPath), not the request path,
@@ -386,7 +386,7 @@ namespace SharpDropBoxClient
         /// that disappeared remotely are removed from local storage, so offline reads do not serve
         /// items that no longer exist.
         /// </summary>
-        private void CleanupCachedFiles(DBoxListing listingNew, string area, MetaDataEntry cachedValue)
+        private void CleanupCachedFiles(DBoxListing listingNew, MetaDataEntry cachedValue)
         {
             var dataold = (IDictionary<string, Object>)JsonSerializer.DeserializeObject(cachedValue.JSON);
 
@@ -401,13 +401,11 @@ namespace SharpDropBoxClient
                     //make sure the file exists, if not, delete it from cache
                     if (listingNew.Contents.Where(di => (di.Name ?? "").Equals(item.Name, StringComparison.InvariantCultureIgnoreCase)).Count() == 0)
                     {
-                        var psPath = cleanPath(item.FullPath);
-                        var dbpath = db.getDbPathFromAreaAndPath(area, psPath);
                         try
                         {
                             // A file that was never downloaded has no local copy, so a failed
                             // delete is ignored.
-                            PSFile.Delete(getIsoFilePath(dbpath));
+                            PSFile.Delete(getLocalPath(item.FullPath));
                         }
                         catch (Exception)
                         { }     // doesn't exist
@@ -419,9 +417,7 @@ namespace SharpDropBoxClient
                     if (listingNew != null && listingNew.Contents != null
                         && listingNew.Contents.Where(di => di.Name.Equals(item.Name, StringComparison.InvariantCultureIgnoreCase)).Count() == 0)
                     {
-                        var psPath = cleanPath(item.FullPath);
-                        var dbpath = db.getDbPathFromAreaAndPath(area, psPath);
-                        DeleteLocalFolder(new PSDirectoryInfo(getIsoFilePath(dbpath)));
+                        DeleteLocalFolder(new PSDirectoryInfo(getLocalPath(item.FullPath)));
 
                     }
                 }
