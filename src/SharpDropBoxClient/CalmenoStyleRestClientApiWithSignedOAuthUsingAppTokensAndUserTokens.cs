@@ -88,8 +88,9 @@ namespace SharpDropBoxClient
         }
 
         /// <summary>
-        /// Sends the consumer key, email and password as plain request parameters through a GET to
-        /// the sign-in endpoint. The request is not OAuth-signed.
+        /// Sends the consumer key, email and password as plain request parameters in the body of a
+        /// POST to the sign-in endpoint, so the password stays out of the URL. The request is not
+        /// OAuth-signed.
         /// </summary>
         protected void DBXxAuth(string baseUrl, string path, string email, string password, CalmenoStyleRestClientAsyncCallback callback)
         {
@@ -97,7 +98,7 @@ namespace SharpDropBoxClient
             var request = new RestRequest
                               {
                                   Path = path,
-                                  Method = WebMethod.Get
+                                  Method = WebMethod.Post
                               };
             request.AddParameter("oauth_consumer_key", apiKey);
             request.AddParameter("email", email);
@@ -144,15 +145,15 @@ namespace SharpDropBoxClient
         }
 
         /// <summary>
-        /// Each entry has to look like "name=value". An entry with no "=" or with more than one "="
-        /// is silently dropped, so values containing "=" are lost.
+        /// Each entry has to look like "name=value", split at its first "=", so a value may hold
+        /// "=" itself. An entry with no "=" is silently dropped.
         /// </summary>
         private void applyParams(RestRequest request, List<string> parameters)
         {
             request.AddParameter("oauth_callback", "oob");
             foreach (var parameter in parameters)
             {
-                var parts = parameter.Split(new[] { '=' });
+                var parts = parameter.Split(new[] { '=' }, 2);
                 if (parts.Length == 2)
                 {
                     request.AddParameter(parts[0], parts[1]);
@@ -185,7 +186,8 @@ namespace SharpDropBoxClient
         }
 
         /// <summary>
-        /// Always calls the callback exactly once from the finally block. When an error is set the
+        /// Always calls the callback exactly once from the finally block. An HTTP error status, a
+        /// body that is not JSON or a failed request sets the error. When an error is set the
         /// result is null, and statusCode stays NoContent if no response status was read.
         /// </summary>
         protected void ResponseCallback(RestRequest request, RestResponse response, object state, CalmenoStyleRestClientAsyncCallback callback)
@@ -203,10 +205,12 @@ namespace SharpDropBoxClient
                 else
                 {
                     statusCode = response.StatusCode;
-                    // JSON that fails to parse throws something other than the two caught types.
-                    // The callback still runs, but that exception then escapes.
                     result = JsonSerializer.DeserializeObject(response.Content);
                     content = response.Content;
+                    if ((int)statusCode >= 400)
+                    {
+                        error = new DropBoxApiException(content, statusCode.ToString());
+                    }
                 }
             }
             catch (DropBoxApiException ex)
@@ -216,6 +220,10 @@ namespace SharpDropBoxClient
             catch (WebException ex)
             {
                 error = ExceptionFactory.GetGraphException(ex) ?? new DropBoxApiException("Error retrieving response", ex);
+            }
+            catch (Exception ex)
+            {
+                error = new DropBoxApiException("Error While processing response", ex);
             }
             finally
             {
@@ -306,6 +314,10 @@ namespace SharpDropBoxClient
             var statusCode = HttpStatusCode.NoContent;
             try
             {
+                if (response.InnerException != null)
+                {
+                    throw new DropBoxApiException("Error retrieving response", response.InnerException);
+                }
                 statusCode = response.StatusCode;
                 using (var responseStream = response.ContentStream)
                 {
@@ -346,6 +358,10 @@ namespace SharpDropBoxClient
             {
                 error = ExceptionFactory.GetGraphException(ex) ?? new DropBoxApiException("Error retrieving response", ex);
             }
+            catch (Exception ex)
+            {
+                error = new DropBoxApiException("Error While processing response", ex);
+            }
             finally
             {
                 callback(new CalmenoStyleRestAsyncResult(error == null ? result : null, content, statusCode, error));
@@ -381,7 +397,8 @@ namespace SharpDropBoxClient
                                              {
                                                  try
                                                  {
-                                                     callback(new CalmenoStyleRestAsyncResult(null, "", resp.StatusCode, null));
+                                                     callback(new CalmenoStyleRestAsyncResult(null, "", resp.StatusCode,
+                                                                                            resp.InnerException == null ? null : new DropBoxApiException("Error retrieving response", resp.InnerException)));
                                                  }
                                                  catch (Exception ex)
                                                  {
@@ -480,9 +497,9 @@ namespace SharpDropBoxClient
                                 "&" +
                                 HttpUtility.UrlEncode(parameterString).Replace("%2f", "%2F").Replace("%3a", "%3A").Replace("%3d", "%3D");
 
-            // The signing key is "consumerSecret&tokenSecret". With no user secret it is only the
-            // consumer secret, with no trailing "&".
-            var key = Encoding.UTF8.GetBytes(apiSecret);
+            // The signing key is "consumerSecret&tokenSecret". With no user secret it is the
+            // consumer secret and the "&" alone.
+            var key = Encoding.UTF8.GetBytes(apiSecret + "&");
             if (HaveUserSecret)
             {
                 key = Encoding.UTF8.GetBytes(apiSecret + "&" + userSecret);

@@ -282,9 +282,10 @@ namespace SharpDropBoxClient
                 "GET",
                 result =>
                 {
-                    // Either a NotModified status or an empty body counts as "unchanged", and the
-                    // listing stored in the cache is returned with Cached set to true.
-                    if (result.StatusCode == System.Net.HttpStatusCode.NotModified || (string.IsNullOrEmpty(result.Content) && cachedValue != null))
+                    // Either a NotModified status or an empty body while a listing is cached counts as
+                    // "unchanged", and the listing stored in the cache is returned with Cached set to
+                    // true.
+                    if (result.StatusCode == System.Net.HttpStatusCode.NotModified || (string.IsNullOrEmpty(result.Content) && !string.IsNullOrEmpty(cachedValue.JSON)))
                     {
                         //no change in remote data
                         useCachedVersion(path, callback, cachedValue);
@@ -511,7 +512,11 @@ namespace SharpDropBoxClient
             {
                 // A listing served from the cache means the remote copy is unchanged or the device
                 // is offline. The local storage path is handed back without downloading.
-                if (dirInfo.Cached)
+                if (dirInfo.Error != null)
+                {
+                    callback("", dirInfo.Error);
+                }
+                else if (dirInfo.Cached)
                 {
                     // The callback receives a local storage path, not remote content, in both
                     // branches.
@@ -994,8 +999,8 @@ namespace SharpDropBoxClient
         {
             var trailingSlash = path.EndsWith("/") || path.EndsWith("\\");
             // Decoding first means a path that arrives already encoded is not encoded twice:
-            // "a%20b" becomes "a b" and then "a%20b" again, not "a%2520b".
-            path = HttpUtility.UrlDecode(path);
+            // "a%20b" becomes "a b" and then "a%20b" again, not "a%2520b". A '+' stays a plus.
+            path = Uri.UnescapeDataString(path);
 
             area = getDropboxSubDir();
             path = cleanPath(path);

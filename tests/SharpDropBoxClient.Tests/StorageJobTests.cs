@@ -43,14 +43,18 @@ namespace SharpDropBoxClient.Tests
         public void CreateAccountThenItsInfoCountsWhatItStores()
         {
             var app = NewApp();
-            var created = Call<string>(done => app.CreateAccount("ada@example.com", "pw", "Ada", "Lovelace", (json, ex) => done(json)));
+            var created = Call<string>(done => app.CreateAccount("ada@example.com", "pw==", "Ada", "Lovelace", (json, ex) => done(json)));
             Assert.Contains("ada@example.com", created);
 
-            Assert.Null(Call<Exception>(done => app.LoginAndGetAuthCredentials("ada@example.com", "pw", (ok, ex) => done(ex))));
+            Assert.Null(Call<Exception>(done => app.LoginAndGetAuthCredentials("ada@example.com", "pw==", (ok, ex) => done(ex))));
             Upload(app, "", "five.txt", "12345");
             var info = Call<IDictionary<string, object>>(done => app.GetAccountInfo((result, ex) => done(result)));
             Assert.Equal("Ada Lovelace", info["display_name"]);
             Assert.Equal(5L, ((IDictionary<string, object>)info["quota_info"])["normal"]);
+
+            // A captive portal answers with its own HTML page in place of the API.
+            Upload(app, "", "portal.html", "<html><body>Sign in to the network</body></html>");
+            Assert.NotNull(Through(Server.BaseUrl + "/files/dropbox/portal.html?", Server.BaseUrl, () => Call<Exception>(done => app.GetAccountInfo((result, ex) => done(ex)))));
         }
 
         [Fact]
@@ -71,6 +75,10 @@ namespace SharpDropBoxClient.Tests
             Assert.Equal(new[] { "a.txt", "b b.txt" }, Names(unchanged));
 
             Assert.IsType<FileNotFoundException>(List(app, "listing/missing").Error);
+            Assert.NotNull(Through(NoServer, NoServer, () => List(app, "listing/never")).Error);
+
+            MakeFolder(app, "listing+plus");
+            Assert.Equal("/listing+plus", List(app, "listing+plus").DirInfo.FullPath);
         }
 
         [Fact]
@@ -93,6 +101,10 @@ namespace SharpDropBoxClient.Tests
             Upload(app, "download", "notes.txt", "first line\nsecond line");
 
             Assert.Equal("first line\nsecond line", PhoneStorageTests.ReadText(GetFile(app, "download/notes.txt")));
+
+            Assert.IsType<FileNotFoundException>(Call<Exception>(done => app.GetFile("download/none.txt", (local, ex) => done(ex))));
+            Upload(app, "download", "unread.txt", "u");
+            Assert.NotNull(Through(Server.BaseUrl, NoServer, () => Call<Exception>(done => app.GetFile("download/unread.txt", (local, ex) => done(ex)))));
         }
 
         [Fact]
@@ -108,16 +120,21 @@ namespace SharpDropBoxClient.Tests
                 Assert.Equal("shared bytes", http.GetStringAsync(url).Result);
             }
 
-            var signed = app.OAuthRequestUrl(Server.BaseUrl + "/files/dropbox/link/shared.txt", new List<string> { "size=small" });
-            var parameters = signed.Split('?')[1].Split('&').ToList();
-            var signature = parameters.Single(p => p.StartsWith("oauth_signature="));
-            parameters.Remove(signature);
-            parameters.Sort(StringComparer.Ordinal);
-            var signatureBase = "GET&" + Uri.EscapeDataString(signed.Split('?')[0]) + "&" + Uri.EscapeDataString(string.Join("&", parameters));
-            using (var hmac = new HMACSHA1(Encoding.UTF8.GetBytes("test-secret&" + app.UserSecret)))
+            // Signed with the user's secret, and with none before one is stored.
+            foreach (var userSecret in new[] { app.UserSecret, "" })
             {
-                var expected = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(signatureBase)));
-                Assert.Equal(expected, Uri.UnescapeDataString(signature.Substring("oauth_signature=".Length)));
+                app.UserSecret = userSecret;
+                var signed = app.OAuthRequestUrl(Server.BaseUrl + "/files/dropbox/link/shared.txt", new List<string> { "size=small" });
+                var parameters = signed.Split('?')[1].Split('&').ToList();
+                var signature = parameters.Single(p => p.StartsWith("oauth_signature="));
+                parameters.Remove(signature);
+                parameters.Sort(StringComparer.Ordinal);
+                var signatureBase = "GET&" + Uri.EscapeDataString(signed.Split('?')[0]) + "&" + Uri.EscapeDataString(string.Join("&", parameters));
+                using (var hmac = new HMACSHA1(Encoding.UTF8.GetBytes("test-secret&" + userSecret)))
+                {
+                    var expected = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(signatureBase)));
+                    Assert.Equal(expected, Uri.UnescapeDataString(signature.Substring("oauth_signature=".Length)));
+                }
             }
         }
 
@@ -175,6 +192,7 @@ namespace SharpDropBoxClient.Tests
             Assert.Null(copied.Error);
             Assert.Equal("/copy/b.txt", copied.DirInfo.FullPath);
             Assert.Equal(new[] { "a.txt", "b.txt" }, Names(List(app, "copy")));
+            Assert.NotNull(Call<MetadataCallResult>(done => app.CopyPathOrFile("copy/a.txt", "copy/b.txt", done)).Error);
         }
 
         [Fact]

@@ -17,6 +17,11 @@ namespace SharpDropBoxClient.Tests
         internal const string Email = "tester@example.com";
         internal const string Password = "s3cret pass";
 
+        /// <summary>
+        /// A base URL on this machine where no server listens.
+        /// </summary>
+        internal const string NoServer = "http://127.0.0.1:1/0";
+
         private static readonly Lazy<StorageServer> server = new Lazy<StorageServer>(() =>
         {
             var storage = Path.Combine(Path.GetTempPath(), "dropbox-server-" + Guid.NewGuid().ToString("N"));
@@ -91,6 +96,25 @@ namespace SharpDropBoxClient.Tests
                 done(ex);
             })));
             return localPath;
+        }
+
+        /// <summary>
+        /// Runs a call with the library's base URLs pointed elsewhere, then points them back at
+        /// the stand-in.
+        /// </summary>
+        internal static T Through<T>(string apiBaseUrl, string contentBaseUrl, Func<T> call)
+        {
+            try
+            {
+                DropBoxApp.APIBASEURL = apiBaseUrl;
+                DropBoxApp.APISUBDOMAINBASEURL = contentBaseUrl;
+                return call();
+            }
+            finally
+            {
+                DropBoxApp.APIBASEURL = Server.BaseUrl;
+                DropBoxApp.APISUBDOMAINBASEURL = Server.BaseUrl;
+            }
         }
 
         internal static MetadataCallResult List(DropBoxApp app, string path)
