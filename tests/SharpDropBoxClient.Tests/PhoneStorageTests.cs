@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace SharpDropBoxClient.Tests
@@ -51,10 +53,13 @@ namespace SharpDropBoxClient.Tests
             Assert.Equal(5, info.Length);
             Assert.Equal("c.txt", info.Name);
             Assert.Equal(@"\psfile", info.DirectoryName);
+            Assert.Equal(@"\psfile\c.txt", info.FullName);
             using (var writer = info.AppendText())
             {
                 writer.Write(" world");
             }
+            Assert.Equal("hello world", ReadText(@"\psfile\c.txt"));
+            Assert.Throws<IOException>(() => PSFile.Copy(@"\psfile\a.txt", @"\psfile\c.txt", false));
             Assert.Equal("hello world", ReadText(@"\psfile\c.txt"));
 
             var copy = info.CopyTo(@"\psfile\d.txt", true);
@@ -67,15 +72,23 @@ namespace SharpDropBoxClient.Tests
         }
 
         [Fact]
-        public void PSFileModesRefuseMissingOrExistingFiles()
+        public void PSFileModesOnMissingAndExistingFiles()
         {
             FreshFolder(@"\psmodes");
-            WriteText(@"\psmodes\a.txt", "x");
+            WriteText(@"\psmodes\a.txt", "xx");
 
-            Assert.Throws<IOException>(() => PSFile.CreateText(@"\psmodes\a.txt"));
-            Assert.Throws<IOException>(() => PSFile.WriteAllBytes(@"\psmodes\a.txt", new byte[] { 1 }));
+            WriteText(@"\psmodes\a.txt", "y");
+            Assert.Equal("y", ReadText(@"\psmodes\a.txt"));
+            PSFile.WriteAllBytes(@"\psmodes\a.txt", new byte[] { 1 });
+            Assert.Equal(1, PSFile.FileLength(@"\psmodes\a.txt"));
+            using (var writer = PSFile.AppendText(@"\psmodes\appended.txt"))
+            {
+                writer.Write("new");
+            }
+            Assert.Equal("new", ReadText(@"\psmodes\appended.txt"));
+
+            Assert.Throws<IOException>(() => PSFile.Open(@"\psmodes\a.txt", FileMode.CreateNew));
             Assert.Throws<FileNotFoundException>(() => PSFile.Open(@"\psmodes\none.txt", FileMode.Open));
-            Assert.Throws<FileNotFoundException>(() => PSFile.AppendText(@"\psmodes\none.txt"));
             Assert.Throws<FileNotFoundException>(() => PSFile.Move(@"\psmodes\none.txt", @"\psmodes\b.txt"));
             Assert.Throws<FileNotFoundException>(() => PSFile.Copy(@"\psmodes\none.txt", @"\psmodes\b.txt"));
 
@@ -105,6 +118,7 @@ namespace SharpDropBoxClient.Tests
             Assert.Equal(new[] { "docs" }, root.GetDirectories("do*").Select(d => d.Name).ToArray());
             Assert.Equal(4, ((PSDirectoryInfo)docs).GetFileSystemInfos().Length);
             Assert.Equal("psdir", docs.Parent.Name);
+            Assert.Equal(@"\psdir\docs", docs.FullName);
             Assert.Throws<IOException>(() => PSDirectory.GetFiles(@"\psdir", @"docs\*"));
 
             docs.MoveTo(@"\psdir\moved");
@@ -140,6 +154,56 @@ namespace SharpDropBoxClient.Tests
             Assert.Null(moveError);
             Assert.False(copy.Exists);
             Assert.Equal("payload", ReadText(@"\pscopy\moved.txt"));
+
+            var copyRefusals = new List<Exception>();
+            source.CopyToFileSystem(new OtherFileSystemInfo(@"\pscopy\refused.txt") { Writes = false }, copyRefusals.Add);
+            Assert.IsType<IOException>(Assert.Single(copyRefusals));
+            Assert.False(PSFile.Exists(@"\pscopy\refused.txt"));
+            var moveRefusals = new List<Exception>();
+            new OtherFileSystemInfo(@"\pscopy\source.txt") { Writes = false }.MoveToFileSystem(new PSFileInfo(@"\pscopy\kept.txt"), moveRefusals.Add);
+            Assert.IsType<IOException>(Assert.Single(moveRefusals));
+            Assert.True(source.Exists);
+
+            var syncOnlySource = new OtherFileSystemInfo(@"\pscopy\source.txt") { Async = false };
+            Assert.Null(StorageServerFixture.Call<Exception>(done => syncOnlySource.CopyToFileSystem(new OtherFileSystemInfo(@"\pscopy\later.txt") { DeferCreates = true }, done)));
+            Assert.Equal("payload", ReadText(@"\pscopy\later.txt"));
+        }
+
+        /// <summary>
+        /// A phone-storage file standing for another file system: one that takes no writes, has
+        /// no async calls, or creates files asynchronously as a remote one would.
+        /// </summary>
+        private class OtherFileSystemInfo : PSFileInfo
+        {
+            public bool Writes = true;
+            public bool Async = true;
+            public bool DeferCreates;
+
+            public OtherFileSystemInfo(string fileName) : base(fileName)
+            {
+            }
+
+            public override bool SupportsWrites
+            {
+                get { return Writes; }
+            }
+
+            public override bool SupportsAsync
+            {
+                get { return Async; }
+            }
+
+            public override void CreateAsync(Action<Stream, Exception> callback)
+            {
+                if (DeferCreates)
+                {
+                    Task.Run(() => base.CreateAsync(callback));
+                }
+                else
+                {
+                    base.CreateAsync(callback);
+                }
+            }
         }
     }
 }

@@ -41,19 +41,19 @@ namespace System.IO
         public abstract AbstractFileInfo CopyTo(string destFileName);
         public abstract StreamWriter AppendText();
         /// <summary>
-        /// Always closes both streams and reports through errorCallback: null on success, a wrapped
-        /// exception on failure.
+        /// Always closes both streams and then reports once through errorCallback: null on
+        /// success, a wrapped exception on failure.
         /// </summary>
         protected virtual void copyViaStreams(Stream reader, Stream writer, Action<Exception> errorCallback)
         {
+            Exception error = null;
             try
             {
                 StreamHelpers.CopyTo(reader, writer, 4096);
-                errorCallback(null);
             }
             catch (Exception ex)
             {
-                errorCallback(new Exception("Error while copying data", ex));
+                error = new Exception("Error while copying data", ex);
             }
             finally
             {
@@ -68,6 +68,7 @@ namespace System.IO
                     writer = null;
                 }
             }
+            errorCallback(error);
         }
 
         /// <summary>
@@ -78,9 +79,9 @@ namespace System.IO
         {
             Stream writeStream = null;
 
-            // Returns before the try block, so readStream is not closed on this path.
             if (!overwrite && dest.Exists)
             {
+                readStream.Close();
                 errorCallback(new Exception("Destination already exists"));
                 return;
             }
@@ -100,9 +101,6 @@ namespace System.IO
                 try
                 {
                     StreamHelpers.CopyTo(readStream, writeStream, 4096);
-                    // If the callback itself throws, the catch below reports a second time as a
-                    // copy error.
-                    errorCallback(null);
                 }
                 catch (Exception ex)
                 {
@@ -128,6 +126,7 @@ namespace System.IO
                     writeStream = null;
                 }
             }
+            errorCallback(null);
         }
 
         public virtual void CopyToFileSystem(AbstractFileInfo dest, Action<Exception> errorCallback)
@@ -140,11 +139,10 @@ namespace System.IO
         /// </summary>
         public virtual void CopyToFileSystem(AbstractFileInfo dest, bool overwrite, Action<Exception> errorCallback)
         {
-            // There is no return after reporting, so execution continues into the copy and the
-            // callback can fire again.
             if (!dest.SupportsCreates)
             {
                 errorCallback(new IOException("Destination FileSystem does not support creating files."));
+                return;
             }
 
             // Shared completion for an async destination create: it closes both streams on error,
@@ -199,7 +197,7 @@ namespace System.IO
                             }
                             else
                             {
-                                // readStream is not closed on this path.
+                                readStream.Close();
                                 errorCallback(new Exception("Destination already exists"));
                             }
                         });
@@ -230,6 +228,7 @@ namespace System.IO
                             }
                             else
                             {
+                                readStream.Close();
                                 errorCallback(new Exception("Destination already exists"));
                             }
                         });
@@ -241,18 +240,14 @@ namespace System.IO
                 }
                 catch (Exception ex)
                 {
-                    errorCallback(new Exception("Error while reading file", ex));
-                }
-                finally
-                {
-                    // This finally runs as soon as the calls above return. If dest's LoadInfo or
-                    // CreateAsync completes later, the read stream captured by the lambda is
-                    // already closed.
+                    // Once handed on, the read stream is closed by whoever copies from it, which
+                    // may be later, when dest's LoadInfo or CreateAsync completes.
                     if (readStream != null)
                     {
                         readStream.Close();
                         readStream = null;
                     }
+                    errorCallback(new Exception("Error while reading file", ex));
                 }
             }
         }
@@ -266,11 +261,10 @@ namespace System.IO
         /// </summary>
         public virtual void MoveToFileSystem(AbstractFileInfo dest, bool overwrite, Action<Exception> errorCallback)
         {
-            // As in CopyToFileSystem, there is no return after reporting, so the copy still
-            // proceeds.
             if (!SupportsDeletes)
             {
                 errorCallback(new IOException("Source does not support deletes (so you can't move a file)"));
+                return;
             }
             CopyToFileSystem(dest, overwrite, (err) =>
                 {

@@ -54,10 +54,9 @@ namespace System.IO.IsolatedStorage
         }
 
         /// <summary>
-        /// This returns the last segment, not the whole path. Use ToString() for the path that was
-        /// passed in.
+        /// The whole path from the store's root, without a trailing backslash, e.g. "\docs\notes".
         /// </summary>
-        public override string FullName { get { return Name; } }
+        public override string FullName { get { return PSDirectory.FixRelativePath(removeTrailingSlash()); } }
 
 
 

@@ -12,8 +12,7 @@ namespace System.IO.IsolatedStorage
     {
         public static StreamWriter AppendText(string path) 
         {
-            // Append requires an existing file, so the existence check inside Open throws
-            // FileNotFoundException when the path is missing.
+            // Append opens an existing file at its end, or creates a missing one.
             return new StreamWriter(Open(path, FileMode.Append, FileAccess.Write));
         }
 
@@ -27,8 +26,7 @@ namespace System.IO.IsolatedStorage
         }
 
         /// <summary>
-        /// With overwrite false the copy below neither deletes nor checks the destination before
-        /// creating it.
+        /// With overwrite false an existing destination is kept and the copy throws IOException.
         /// </summary>
         public static void Copy(string sourceFileName, string destFileName, bool overwrite) 
         {
@@ -59,23 +57,24 @@ namespace System.IO.IsolatedStorage
         public static StreamWriter CreateText(string path)
         {
             PSDirectory.FixPath(path);
-            // CreateNew makes this throw IOException if the file already exists, even though
-            // Create below would truncate it.
-            CheckFileExistenceAgainstFileMode(path, FileMode.CreateNew);
+            // Create truncates a file that already exists.
+            CheckFileExistenceAgainstFileMode(path, FileMode.Create);
             return new StreamWriter(Create(path));
         }
 
         public static void Delete(string path)
         {
             var fullPath = PSDirectory.FixPath(path);
-            IsolatedStorageFile.GetUserStoreForApplication().DeleteFile(fullPath);
+            using (var storage = IsolatedStorageFile.GetUserStoreForApplication())
+                storage.DeleteFile(fullPath);
         }
 
         [SuppressMessage("Microsoft.Naming", "CA1720:IdentifierContainsTypeName")]
         public static bool Exists(string path) 
         {
             var fullPath = PSDirectory.FixPath(path);
-            return IsolatedStorageFile.GetUserStoreForApplication().FileExists(fullPath);
+            using (var storage = IsolatedStorageFile.GetUserStoreForApplication())
+                return storage.FileExists(fullPath);
         }
 
         /// <summary>
@@ -134,7 +133,7 @@ namespace System.IO.IsolatedStorage
         }
 
         /// <summary>
-        /// Throws FileNotFoundException for Truncate, Open or Append on a missing file, and
+        /// Throws FileNotFoundException for Truncate or Open on a missing file, and
         /// IOException for CreateNew on an existing one. The IOException text says the file must
         /// exist, but the condition is that it must not.
         /// </summary>
@@ -152,7 +151,7 @@ namespace System.IO.IsolatedStorage
 
         static bool FileModeRequiresFileExists(FileMode mode)
         {
-            return mode == FileMode.Truncate || mode == FileMode.Open || mode == FileMode.Append;
+            return mode == FileMode.Truncate || mode == FileMode.Open;
         }
 
         static bool FileModeRequiresFileDoesNotExist(FileMode mode)
@@ -190,8 +189,8 @@ namespace System.IO.IsolatedStorage
 
         public static long FileLength(string path)
         {
-            // Opens the file exclusively, so this throws if the file is already open elsewhere.
-            using (var fs = Open(path, FileMode.Open, FileAccess.Read, FileShare.None))
+            // Lets other streams keep the file open while its length is read.
+            using (var fs = Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 return fs.Length;
             }
@@ -199,8 +198,8 @@ namespace System.IO.IsolatedStorage
 
         public static void WriteAllBytes(string path, byte[] bytes)
         {
-            // CreateNew makes this throw IOException when the file exists; it never overwrites.
-            using (var fs = Open(path, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None))
+            // Create replaces a file that already exists.
+            using (var fs = Open(path, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
             {
                 fs.Write(bytes, 0, bytes.Length);
             }
@@ -225,8 +224,8 @@ namespace System.IO.IsolatedStorage
         }
 
         /// <summary>
-        /// Streams the source into a freshly created destination. With overwrite false and an
-        /// existing destination, the outcome is left to CreateFile.
+        /// Streams the source into a freshly created destination. With overwrite false an existing
+        /// destination is kept and IOException is thrown.
         /// </summary>
         internal static void CopyFile(this IsolatedStorageFile store, string sourceFileName, string destFileName, bool overwrite)
         {
@@ -238,6 +237,10 @@ namespace System.IO.IsolatedStorage
             if (overwrite && store.FileExists(destFileName))
             {
                 store.DeleteFile(destFileName);
+            }
+            else if (store.FileExists(destFileName))
+            {
+                throw new IOException("The destination file already exists");
             }
 
             using (var reader = store.OpenFile(sourceFileName, FileMode.Open, FileAccess.Read, FileShare.None))

@@ -71,11 +71,11 @@ namespace System.IO.IsolatedStorage
         }
 
         /// <summary>
-        /// Returns only the last path segment, the same as Name, not the full path.
+        /// The whole path from the store's root, e.g. "\a\b.txt".
         /// </summary>
         public override string FullName
         {
-            get { return this.Name; }
+            get { return PSDirectory.FixRelativePath(originalfileName); }
         }
 
         public override StreamWriter AppendText()
