@@ -276,7 +276,7 @@ namespace SharpDropBoxClient
             }
             if (networkIsConnected)
             {
-                this.DoAsyncRetrieve(APIBASEURL + "/metadata" + area,
+                this.DoAsyncRetrieve(APIBASEURL + LISTCOMMAND + area,
                 path,
                 parms,
                 "GET",
