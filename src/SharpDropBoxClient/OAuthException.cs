@@ -37,7 +37,7 @@ namespace SharpDropBoxClient
         /// <param name="message">The more detailed description of the exception</param>
         /// <param name="innerException">The inner exception describing the cause of this exception</param>
         public OAuthException(string message, Exception innerException)
-            : this(message, (string)null, innerException)
+            : this(message, null, innerException)
         {
         }
 

@@ -259,7 +259,7 @@ namespace System.IO.IsolatedStorage
                 int n = 0;
                 while (remainingCount > 0)
                 {
-                    int count = (int)Math.Min(remainingCount, (long)bufferSize);
+                    int count = (int)Math.Min(remainingCount, bufferSize);
                     n = reader.Read(bytes, 0, count);
                     writer.Write(bytes, 0, n);
                     // Subtracts the bytes actually read, since Read may return fewer than
