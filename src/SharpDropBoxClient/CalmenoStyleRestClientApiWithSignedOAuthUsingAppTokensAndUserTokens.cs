@@ -473,23 +473,22 @@ namespace SharpDropBoxClient
         public string OAuthRequestUrl(string url, List<string> userParameters, string mode = "GET")
         {
             url = url.Replace("+", "%20");
-            var parameters = userParameters;
-            parameters.Add("oauth_consumer_key=" + HttpUtility.UrlEncode(apiKey));
-            parameters.Add("oauth_nonce=" + HttpUtility.UrlEncode(nonce()));
-            parameters.Add("oauth_signature_method=HMAC-SHA1");
-            parameters.Add("oauth_version=1.0");
-            parameters.Add("oauth_callback=oob");
-            parameters.Add("oauth_timestamp=" + HttpUtility.UrlEncode(timestamp()));
+            userParameters.Add("oauth_consumer_key=" + HttpUtility.UrlEncode(apiKey));
+            userParameters.Add("oauth_nonce=" + HttpUtility.UrlEncode(nonce()));
+            userParameters.Add("oauth_signature_method=HMAC-SHA1");
+            userParameters.Add("oauth_version=1.0");
+            userParameters.Add("oauth_callback=oob");
+            userParameters.Add("oauth_timestamp=" + HttpUtility.UrlEncode(timestamp()));
             if (HaveToken)
             {
-                parameters.Add("oauth_token=" + Token);
+                userParameters.Add("oauth_token=" + Token);
             }
             // The signature base needs the parameters sorted. Plain string ordinal sort of
             // "name=value" works here because the names differ, and the signature is added after
             // the sort so it stays out of the base.
-            parameters.Sort();
+            userParameters.Sort();
 
-            var parameterString = string.Join("&", parameters.ToArray());
+            var parameterString = string.Join("&", userParameters.ToArray());
             // The escapes are upper-cased because the signature base uses uppercase
             // percent-encoding, while HttpUtility emits lowercase hex.
             var signatureBase = mode + "&" +
@@ -508,8 +507,8 @@ namespace SharpDropBoxClient
             var hmac = new HMACSHA1(key);
             var hash = hmac.ComputeHash(Encoding.UTF8.GetBytes(signatureBase));
             var signature = HttpUtility.UrlEncode(Convert.ToBase64String(hash));
-            parameters.Add("oauth_signature=" + signature);
-            return url + "?" + string.Join("&", parameters.ToArray());
+            userParameters.Add("oauth_signature=" + signature);
+            return url + "?" + string.Join("&", userParameters.ToArray());
         }
 
         public static string timestamp()

@@ -32,9 +32,7 @@ namespace System.IO.IsolatedStorage
 
         private string[] pathExtractor()
         {
-            var thePath = removeTrailingSlash();
-            var array = thePath.Split('\\');
-            return array;
+            return removeTrailingSlash().Split('\\');
         }
 
         public override bool Exists { get { return PSDirectory.Exists(originalPath); } }
@@ -78,8 +76,7 @@ namespace System.IO.IsolatedStorage
                 if (lastIndex == (-1))
                     return this.Root;
 
-                var parentDir = new PSDirectoryInfo(thePath.Substring(0, lastIndex));
-                return parentDir;
+                return new PSDirectoryInfo(thePath.Substring(0, lastIndex));
             }
         }
 
@@ -145,17 +142,13 @@ namespace System.IO.IsolatedStorage
         public override AbstractFileInfo[] GetFiles()
         {
             var files = PSDirectory.GetFiles(EnsurePathEndsInASlash());
-            var newFiles = files.Select(item => new PSFileInfo(item)).ToArray();
-
-            return newFiles;
+            return files.Select(item => new PSFileInfo(item)).ToArray();
         }
 
         public override AbstractFileInfo[] GetFiles(string searchPattern)
         {
             var files = PSDirectory.GetFiles(EnsurePathEndsInASlash(), searchPattern);
-            var newFiles = files.Select(item => new PSFileInfo(item)).ToArray();
-
-            return newFiles;
+            return files.Select(item => new PSFileInfo(item)).ToArray();
         }
 
         /// <summary>
