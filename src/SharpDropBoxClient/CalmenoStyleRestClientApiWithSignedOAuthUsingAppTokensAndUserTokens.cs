@@ -411,11 +411,11 @@ namespace SharpDropBoxClient
         private static void writeResponseToStream(Stream responseStream, Stream createdFile)
         {
             var buffer = new byte[4096];
-            var read = responseStream.Read(buffer, 0, 4096);
+            var read = responseStream.Read(buffer, 0, buffer.Length);
             while (read > 0)
             {
                 createdFile.Write(buffer, 0, read);
-                read = responseStream.Read(buffer, 0, 4096);
+                read = responseStream.Read(buffer, 0, buffer.Length);
             }
         }
 
