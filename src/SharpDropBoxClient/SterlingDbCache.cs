@@ -23,14 +23,14 @@ namespace SharpDropBoxClient
         /// </summary>
         public string getDbPathFromAreaAndPath(string area, string path)
         {
-            var slash = "";
+            var slashedPath = "";
             if (!path.StartsWith("/") &&
                 !area.EndsWith("/")) // If the path does not start with a slash and the area does not end with one.
-                slash = "/" + path;
+                slashedPath = "/" + path;
             else
-                slash = path;
+                slashedPath = path;
 
-            return (area + slash).Replace("//", "/");
+            return (area + slashedPath).Replace("//", "/");
         }
 
         public void SaveMetaDataEntry(MetaDataEntry entry)
